@@ -192,7 +192,7 @@ namespace sysaLia {
             return true;
         }
 
-        public static bool ctrl_sendCommand(string io_interface, string target, byte command, byte[] attachment, out byte[] feedback, bool info) {
+        public static bool ctrl_sendCommand(string io_interface, string target, byte command, byte[] attachment, ref byte[] feedback, bool info) {
             feedback = new byte[0];
             if (attachment == null) attachment = new byte[0];
 
