@@ -31,7 +31,7 @@ namespace tests
         }
 
         // a Xilinx-style .bit header: three length-led fields, three key-led fields, the key 'e' and the length, then the bitstream
-        private static void WriteBitfile(string path, byte[] bitstream)
+        internal static void WriteBitfile(string path, byte[] bitstream)
         {
             using (BinaryWriter w = new BinaryWriter(File.Create(path)))
             {
