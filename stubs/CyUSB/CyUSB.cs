@@ -131,7 +131,7 @@ namespace CyUSB
             this.link = link;
         }
 
-        public byte Address { get; }
+        internal byte Address { get; }
         public uint TimeOut { get; set; } = 10000;
         public int MaxPktSize { get; } = 1024;
         public int XferSize { get; set; }
