@@ -7,17 +7,21 @@ using Xunit;
 
 namespace tests
 {
-    // socat links a pseudo-terminal named COM7 in the working folder and carries it to the board stand-in
+    // socat links a pseudo-terminal named COM7 (or another name) in the working folder and carries it to the board stand-in (or another port)
     public class SerialBridge : IDisposable
     {
         public const string Com = "COM7";
         private readonly Process socat;
 
-        public SerialBridge()
+        public SerialBridge() : this(Com, 24943)
         {
-            File.Delete(Com);
-            socat = Process.Start("socat", "pty,raw,echo=0,link=" + Com + " tcp:127.0.0.1:24943");
-            for (int i = 0; i < 100 && !File.Exists(Com); i++)
+        }
+
+        internal SerialBridge(string com, int port)
+        {
+            File.Delete(com);
+            socat = Process.Start("socat", "pty,raw,echo=0,link=" + com + " tcp:127.0.0.1:" + port);
+            for (int i = 0; i < 100 && !File.Exists(com); i++)
                 Thread.Sleep(50);
         }
 

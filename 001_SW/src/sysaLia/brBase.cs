@@ -25,7 +25,7 @@ namespace sysaLia {
 
             Protocol_Interface pi = new Protocol_Interface(io_interface, info);
             if (!pi.io_if.OpenInterface()) return false;
-            if (!pi.sendHeartbeat(targetID)) return false;
+            if (!pi.sendHeartbeat(targetID)) { pi.io_if.CloseInterface(); return false; }
             if (!pi.io_if.CloseInterface()) return false;
             return true;
         }
@@ -38,7 +38,7 @@ namespace sysaLia {
                 }
                 Protocol_Interface pi = new Protocol_Interface(io_interface, info);
                 if (!pi.io_if.OpenInterface()) return false;
-                if (!pi.setDebugIOs(io_vector)) return false;
+                if (!pi.setDebugIOs(io_vector)) { pi.io_if.CloseInterface(); return false; }
                 if (!pi.io_if.CloseInterface()) return false;
                 return true;
             }
@@ -57,7 +57,7 @@ namespace sysaLia {
 
             Protocol_Interface pi = new Protocol_Interface(io_interface, info);
             if (!pi.io_if.OpenInterface()) return false;
-            if (!pi.routeUART(targetID)) return false;
+            if (!pi.routeUART(targetID)) { pi.io_if.CloseInterface(); return false; }
             if (!pi.io_if.CloseInterface()) return false;
             return true;
         }
@@ -102,12 +102,12 @@ namespace sysaLia {
                     for (int i = 0; i < 4; i++) bw.Write(Byte.Parse(gateway_values[i]));
                     bw.Close();
                 }
-                if (!ctrl_writeFlashData(io_interface, "ctrl", 0x540000, tempfile, info)) return false;
+                if (!ctrl_writeFlashData(io_interface, "ctrl", 0x540000, tempfile, info)) { File.Delete(tempfile); return false; }
                 if (File.Exists(tempfile)) File.Delete(tempfile);
 
                 Protocol_Interface pi = new Protocol_Interface(io_interface, info);
                 if (!pi.io_if.OpenInterface()) return false;
-                if (!pi.reloadEthernetParameter()) return false;
+                if (!pi.reloadEthernetParameter()) { pi.io_if.CloseInterface(); return false; }
                 if (!pi.io_if.CloseInterface()) return false;
                 return true;
             }
@@ -150,7 +150,7 @@ namespace sysaLia {
             }
             Protocol_Interface pi = new Protocol_Interface(io_interface, info);
             if (!pi.io_if.OpenInterface()) return false;
-            if (!pi.writeFlashMemory(2, targetID, 0, filepath)) return false;
+            if (!pi.writeFlashMemory(2, targetID, 0, filepath)) { pi.io_if.CloseInterface(); return false; }
             if (!pi.io_if.CloseInterface()) return false;
             return true;
         }
@@ -169,7 +169,7 @@ namespace sysaLia {
                 }
                 Protocol_Interface pi = new Protocol_Interface(io_interface, info);
                 if (!pi.io_if.OpenInterface()) return false;
-                if (!pi.ReKonf_File(targetID, filepath)) return false;
+                if (!pi.ReKonf_File(targetID, filepath)) { pi.io_if.CloseInterface(); return false; }
                 if (!pi.io_if.CloseInterface()) return false;
                 return true;
             }
@@ -187,7 +187,7 @@ namespace sysaLia {
             }
             Protocol_Interface pi = new Protocol_Interface(io_interface, info);
             if (!pi.io_if.OpenInterface()) return false;
-            if (!pi.ReKonf_Flash(targetID)) return false;
+            if (!pi.ReKonf_Flash(targetID)) { pi.io_if.CloseInterface(); return false; }
             if (!pi.io_if.CloseInterface()) return false;
             return true;
         }
@@ -203,7 +203,7 @@ namespace sysaLia {
             }
             Protocol_Interface pi = new Protocol_Interface(io_interface, info);
             if (!pi.io_if.OpenInterface()) return false;
-            if (!pi.protocol_template(targetID, command, attachment, out feedback)) return false;
+            if (!pi.protocol_template(targetID, command, attachment, out feedback)) { pi.io_if.CloseInterface(); return false; }
             if (!pi.io_if.CloseInterface()) return false;
             return true;
         }
@@ -222,7 +222,7 @@ namespace sysaLia {
                 Protocol_Interface pi = new Protocol_Interface(stream_interface, info);
                 if (!pi.io_if.OpenInterface()) return false;
                 value_array = new byte[numberOfBytes];
-                if (!pi.io_if.stream_getData_array(numberOfBytes, out value_array)) return false;
+                if (!pi.io_if.stream_getData_array(numberOfBytes, out value_array)) { pi.io_if.CloseInterface(); return false; }
                 if (!pi.io_if.CloseInterface()) return false;
                 return true;
             }
@@ -240,7 +240,7 @@ namespace sysaLia {
                 }
                 Protocol_Interface pi = new Protocol_Interface(stream_interface, info);
                 if (!pi.io_if.OpenInterface()) return false;
-                if (!pi.io_if.stream_getData_size(numberOfBytes, filepath)) return false;
+                if (!pi.io_if.stream_getData_size(numberOfBytes, filepath)) { pi.io_if.CloseInterface(); return false; }
                 if (!pi.io_if.CloseInterface()) return false;
                 return true;
             }
@@ -258,7 +258,7 @@ namespace sysaLia {
                 }
                 Protocol_Interface pi = new Protocol_Interface(stream_interface, info);
                 if (!pi.io_if.OpenInterface()) return false;
-                if (!pi.io_if.stream_getData_ms(milliseconds, filepath)) return false;
+                if (!pi.io_if.stream_getData_ms(milliseconds, filepath)) { pi.io_if.CloseInterface(); return false; }
                 if (!pi.io_if.CloseInterface()) return false;
                 return true;
             }
@@ -276,7 +276,7 @@ namespace sysaLia {
                 }
                 Protocol_Interface pi = new Protocol_Interface(stream_interface, info);
                 if (!pi.io_if.OpenInterface()) return false;
-                if (!pi.io_if.stream_setData_array(numberOfBytes, value_array)) return false;
+                if (!pi.io_if.stream_setData_array(numberOfBytes, value_array)) { pi.io_if.CloseInterface(); return false; }
                 if (!pi.io_if.CloseInterface()) return false;
                 return true;
             }
@@ -294,7 +294,7 @@ namespace sysaLia {
                 }
                 Protocol_Interface pi = new Protocol_Interface(stream_interface, info);
                 if (!pi.io_if.OpenInterface()) return false;
-                if (!pi.io_if.stream_setData_size(numberOfBytes, filepath)) return false;
+                if (!pi.io_if.stream_setData_size(numberOfBytes, filepath)) { pi.io_if.CloseInterface(); return false; }
                 if (!pi.io_if.CloseInterface()) return false;
                 return true;
             }
@@ -312,7 +312,7 @@ namespace sysaLia {
                 }
                 Protocol_Interface pi = new Protocol_Interface(stream_interface, info);
                 if (!pi.io_if.OpenInterface()) return false;
-                if (!pi.io_if.stream_setData_ms(milliseconds, filepath)) return false;
+                if (!pi.io_if.stream_setData_ms(milliseconds, filepath)) { pi.io_if.CloseInterface(); return false; }
                 if (!pi.io_if.CloseInterface()) return false;
                 return true;
             }
@@ -336,7 +336,7 @@ namespace sysaLia {
 
             Protocol_Interface pi = new Protocol_Interface(io_interface, info);
             if (!pi.io_if.OpenInterface()) return false;
-            if (!pi.readDebugValues(targetID, out value_array)) return false;
+            if (!pi.readDebugValues(targetID, out value_array)) { pi.io_if.CloseInterface(); return false; }
             if (!pi.io_if.CloseInterface()) return false;
             return true;
         }
@@ -350,7 +350,7 @@ namespace sysaLia {
 
             Protocol_Interface pi = new Protocol_Interface(io_interface, info);
             if (!pi.io_if.OpenInterface()) return false;
-            if (!pi.resetDebugValues(targetID)) return false;
+            if (!pi.resetDebugValues(targetID)) { pi.io_if.CloseInterface(); return false; }
             if (!pi.io_if.CloseInterface()) return false;
             return true;
         }
@@ -363,7 +363,7 @@ namespace sysaLia {
             }
             Protocol_Interface pi = new Protocol_Interface(io_interface, info);
             if (!pi.io_if.OpenInterface()) return false;
-            if (!pi.readFlashMemory(targetID, 0, startaddress, length, filepath)) return false;
+            if (!pi.readFlashMemory(targetID, 0, startaddress, length, filepath)) { pi.io_if.CloseInterface(); return false; }
             if (!pi.io_if.CloseInterface()) return false;
             return true;
         }
@@ -376,7 +376,7 @@ namespace sysaLia {
             }
             Protocol_Interface pi = new Protocol_Interface(io_interface, info);
             if (!pi.io_if.OpenInterface()) return false;
-            if (!pi.readFlashMemory(2, targetID, 0, 0, filepath)) return false;
+            if (!pi.readFlashMemory(2, targetID, 0, 0, filepath)) { pi.io_if.CloseInterface(); return false; }
             if (!pi.io_if.CloseInterface()) return false;
             return true;
         }
@@ -389,7 +389,7 @@ namespace sysaLia {
             }
             Protocol_Interface pi = new Protocol_Interface(io_interface, info);
             if (!pi.io_if.OpenInterface()) return false;
-            if (!pi.writeFlashMemory(targetID, 0, startaddress, filepath)) return false;
+            if (!pi.writeFlashMemory(targetID, 0, startaddress, filepath)) { pi.io_if.CloseInterface(); return false; }
             if (!pi.io_if.CloseInterface()) return false;
             return true;
         }
@@ -406,7 +406,7 @@ namespace sysaLia {
 
             Protocol_Interface pi = new Protocol_Interface("usb", info);
             if (!pi.io_if.OpenInterface()) return false;
-            if (!pi.io_if.VendorRequest(16, 128, 0, 0, tlength, tversion)) return false;
+            if (!pi.io_if.VendorRequest(16, 128, 0, 0, tlength, tversion)) { pi.io_if.CloseInterface(); return false; }
             if (!pi.io_if.CloseInterface()) return false;
 
             length = tlength;

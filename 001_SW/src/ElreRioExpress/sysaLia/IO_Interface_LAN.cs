@@ -142,6 +142,7 @@ namespace sysaLia
                 while (sendbytes < 11)
                 {
                     received_length = tcp_para.Read(readbyte, 0, receivepacketsize);
+                    if (received_length == 0) throw new EndOfStreamException();
                     Array.Copy(readbyte, 0, receivebuffer, sendbytes, received_length);
                     sendbytes += received_length;
 
@@ -169,6 +170,7 @@ namespace sysaLia
                 while (sendbytes < (length + 11))
                 {
                     received_length = tcp_para.Read(readbyte, 0, receivepacketsize);
+                    if (received_length == 0) throw new EndOfStreamException();
                     Array.Copy(readbyte, 0, receivebuffer, sendbytes, received_length);
                     sendbytes += received_length;
 
@@ -187,6 +189,8 @@ namespace sysaLia
             catch (Exception)
             {
                 if (info) Console.WriteLine("... command exception ...");
+                if (tcp_para != null) tcp_para.Close();
+                if (tcpclient_para != null) tcpclient_para.Close();
                 return false;
             }            
 
@@ -221,7 +225,7 @@ namespace sysaLia
             Read_Array = new byte[numberOfBytes];
             byte_array = new byte[numberOfBytes];
 
-            XferThread(true);
+            if (!XferThread(true)) return false;
 
             try { Array.Copy(Read_Array, byte_array, numberOfBytes); }
             catch (Exception) 
@@ -265,7 +269,7 @@ namespace sysaLia
                 return false;
             }
 
-            XferThread(false);
+            if (!XferThread(false)) return false;
 
             return true;
         }
@@ -296,16 +300,18 @@ namespace sysaLia
                 filestream = new FileStream(filepath, FileMode.Create, FileAccess.Write);
                 filewriter = new BinaryWriter(filestream);
 
-                XferThread(true);
+                bool received = XferThread(true);
 
                 filewriter.Close();
                 filestream.Close();
 
-                return true;
+                return received;
             }
             catch (Exception)
             {
                 if (info) Console.WriteLine("... command exception ...");
+                if (filewriter != null) filewriter.Close();
+                if (filestream != null) filestream.Close();
                 return false;
             }
         }
@@ -340,16 +346,18 @@ namespace sysaLia
                 filestream = new FileStream(filepath, FileMode.Open, FileAccess.Read);
                 filereader = new BinaryReader(filestream);
 
-                XferThread(false);
+                bool sent = XferThread(false);
 
                 filereader.Close();
                 filestream.Close();
 
-                return true;
+                return sent;
             }
             catch (Exception)
             {
                 if (info) Console.WriteLine("... command exception ...");
+                if (filereader != null) filereader.Close();
+                if (filestream != null) filestream.Close();
                 return false;
             }
         }
@@ -385,7 +393,15 @@ namespace sysaLia
                     else packetsize = (int)(IO_bytes - XferBytes);
 
                     packet = new byte[packetsize];
-                    if (Access2File) packetlength = filereader.Read(packet, 0, packetsize);
+                    if (Access2File)
+                    {
+                        packetlength = filereader.Read(packet, 0, packetsize);
+                        if (packetlength == 0)
+                        {
+                            if (info) Console.WriteLine("... end of source file ...");
+                            IO_bytes = 0;
+                        }
+                    }
                     else
                     {
                         packetlength = packetsize;
@@ -413,7 +429,7 @@ namespace sysaLia
             return false;
         }
 
-        public void XferThread(bool RxNTx)
+        public bool XferThread(bool RxNTx)
         {
             byte[] buffer = new byte[tcp_packetsize];
 
@@ -429,7 +445,7 @@ namespace sysaLia
                     if (info) Console.WriteLine(DateTime.Now.ToLongTimeString() + " could not connect to stream device");
 
                     if (tcpclient_stream != null) tcpclient_stream.Close();
-                    return;
+                    return false;
                 }
                 tcp_stream = tcpclient_stream.GetStream();
             }
@@ -439,7 +455,7 @@ namespace sysaLia
 
                 if (tcp_stream != null) tcp_stream.Close();
                 if (tcpclient_stream != null) tcpclient_stream.Close();
-                return;
+                return false;
             }
 
             System.Threading.Thread.Sleep(5);
@@ -449,35 +465,43 @@ namespace sysaLia
 
             t0 = DateTime.Now;
 
-            while (!checkStopCondition())
-            {
-                if (RxNTx)
-                {
-                    bytes = tcp_stream.Read(buffer, 0, buffer.Length);
-                    XferBytes += bytes;
-
-                    handleRxData(ref buffer, bytes);
-                }
-                else
-                {
-                    generateTxData(out buffer, out bytes);
-                    tcp_stream.Write(buffer, 0, bytes);
-                    XferBytes += bytes;
-                }
-
-            }
-
-            System.Threading.Thread.Sleep(1);
-
             try
             {
-                if (tcp_stream != null) tcp_stream.Close();
-                if (tcpclient_stream != null) tcpclient_stream.Close();
+                while (!checkStopCondition())
+                {
+                    if (RxNTx)
+                    {
+                        bytes = tcp_stream.Read(buffer, 0, buffer.Length);
+                        if (bytes == 0) return false;
+                        XferBytes += bytes;
+
+                        handleRxData(ref buffer, bytes);
+                    }
+                    else
+                    {
+                        generateTxData(out buffer, out bytes);
+                        tcp_stream.Write(buffer, 0, bytes);
+                        XferBytes += bytes;
+                    }
+
+                }
             }
-            catch (Exception)
+            finally
             {
-                if (info) Console.WriteLine(DateTime.Now.ToLongTimeString() + " could not close stream connection");
+                System.Threading.Thread.Sleep(1);
+
+                try
+                {
+                    if (tcp_stream != null) tcp_stream.Close();
+                    if (tcpclient_stream != null) tcpclient_stream.Close();
+                }
+                catch (Exception)
+                {
+                    if (info) Console.WriteLine(DateTime.Now.ToLongTimeString() + " could not close stream connection");
+                }
             }
+
+            return true;
         }
     }
 }

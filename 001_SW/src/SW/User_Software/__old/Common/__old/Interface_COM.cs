@@ -12,6 +12,7 @@ namespace sysaLia
         private SerialPort COM;
         private byte[] rxdatabuffer;
         private int buffercount;
+        private readonly object rxlock = new object();
         private bool info;
 
         // class constructor
@@ -86,7 +87,7 @@ namespace sysaLia
             catch
             {
                 if(info)
-                    Console.WriteLine(DateTime.Now.ToLongTimeString() + " could not close " + COM.PortName);
+                    Console.WriteLine(DateTime.Now.ToLongTimeString() + " could not close " + io_interface);
                 return false;
             }
 
@@ -129,20 +130,21 @@ namespace sysaLia
             {
                 // Daten-Kommando senden
                 buffercount = 0;
-                while (buffercount < requestbuffer.Length)
+                int sendcount = 0;
+                while (sendcount < requestbuffer.Length)
                 {
                     // Datenpakete vorbereiten
-                    if((requestbuffer.Length-buffercount) > 1024)
+                    if((requestbuffer.Length-sendcount) > 1024)
                         bufferlength = 1024;
                     else
-                        bufferlength = requestbuffer.Length-(int) buffercount;
-                    Array.Copy(requestbuffer, buffercount, buffer, 0, bufferlength);
+                        bufferlength = requestbuffer.Length-(int) sendcount;
+                    Array.Copy(requestbuffer, sendcount, buffer, 0, bufferlength);
 
                     // Datenpakete senden
                     COM.Write(buffer, 0, bufferlength);
 
                     // Datenzähler
-                    buffercount += bufferlength;
+                    sendcount += bufferlength;
                     if( (requestbuffer[1]==0x02) && (requestbuffer[2]==Protocol_Constants.id_deltaboard))
                         if( (requestbuffer[5]==Protocol_Constants.cmd_writeflash) || (requestbuffer[5]==Protocol_Constants.cmd_ctrl_rekonf_direct) || (requestbuffer[5]==Protocol_Constants.cmd_readflash))
                             if(info)
@@ -150,10 +152,9 @@ namespace sysaLia
                 }
 
                 // Daten-Kommando empfangen
-                buffercount = 0;
-
-                // Header empfangen
-                while (buffercount < 11)
+                // Header empfangen, höchstens ReadTimeout ms lang
+                DateTime t0 = DateTime.Now;
+                while ((buffercount < 11) && ((DateTime.Now - t0).TotalMilliseconds < COM.ReadTimeout))
                 {
                     Thread.Sleep(10);
                 }
@@ -183,21 +184,32 @@ namespace sysaLia
 
                     return false;
                 }
-                Array.Resize<byte>(ref rxdatabuffer, 11+ tx_size);
+                lock (rxlock)
+                    Array.Resize<byte>(ref rxdatabuffer, 11+ tx_size);
                 
-                // restliche Daten empfangen
+                // restliche Daten empfangen, höchstens ReadTimeout ms ohne neue Daten
                 int info_count = 0;
-                while (buffercount < tx_size+11)
+                while ((buffercount < tx_size+11) && ((DateTime.Now - t0).TotalMilliseconds < COM.ReadTimeout))
                 {
                     if(buffercount > info_count)
                         {
                         info_count = buffercount;
+                        t0 = DateTime.Now;
                         if ((requestbuffer[1]==0x02) && (requestbuffer[2]==Protocol_Constants.id_deltaboard))
                             if( (requestbuffer[5]==Protocol_Constants.cmd_writeflash) || (requestbuffer[5]==Protocol_Constants.cmd_ctrl_rekonf_direct) || (requestbuffer[5]==Protocol_Constants.cmd_readflash))
                                 if(info)
                                     Console.Write(".");
                      }
                     Thread.Sleep(10);
+                }
+                if (buffercount < tx_size+11)
+                {
+                    if ((requestbuffer[1]==0x02) && (requestbuffer[2]==Protocol_Constants.id_deltaboard))
+                        if( (requestbuffer[5]==Protocol_Constants.cmd_writeflash) || (requestbuffer[5]==Protocol_Constants.cmd_ctrl_rekonf_direct) || (requestbuffer[5]==Protocol_Constants.cmd_readflash))
+                            if(info)
+                                Console.WriteLine(".");
+
+                    return false;
                 }
                 
                 // Daten weiterreichen
@@ -227,12 +239,15 @@ namespace sysaLia
 	        try 
             {
                 SerialPort sc = (SerialPort) sender;
-                byte[] rxbuffer = rxdatabuffer;
-                readlength = Math.Min(sc.BytesToRead, rxbuffer.Length - buffercount);
-                if (readlength <= 0)
-                    return;
-                readlength = sc.Read(rxbuffer, buffercount, readlength);
-                buffercount += readlength;
+                lock (rxlock)
+                {
+                    byte[] rxbuffer = rxdatabuffer;
+                    readlength = Math.Min(sc.BytesToRead, rxbuffer.Length - buffercount);
+                    if (readlength <= 0)
+                        return;
+                    readlength = sc.Read(rxbuffer, buffercount, readlength);
+                    buffercount += readlength;
+                }
             }
             catch (Exception)
             {

@@ -22,6 +22,7 @@ namespace sysaLia
         private int QueueSize;
         private int PPX;
         private double XferBytes;
+        private bool XferError;
         private bool RxNTx;
         private CyUSBEndPoint DataEP;
         private FileStream filestream;
@@ -147,7 +148,7 @@ namespace sysaLia
             if(target.Equals("EEPROM"))
             {
                 // Daten vorbereiten
-                FileStream fileStream = new FileStream(filepath, FileMode.Open, FileAccess.Read);
+                using FileStream fileStream = new FileStream(filepath, FileMode.Open, FileAccess.Read);
                 int filelength = (int) fileStream.Length;
                 int addr = 0, addr_stream, writelength;
 
@@ -375,6 +376,8 @@ namespace sysaLia
             byte_array = new byte[numberOfBytes];
 
             asyn_FX3(true);
+            if (XferError)
+                return false;
 
             try
             {
@@ -474,12 +477,16 @@ namespace sysaLia
 
                 filewriter.Close();
                 filestream.Close();
-                return true;
+                return !XferError;
             }
             catch (Exception)
             {
                 if (info)
                     Console.WriteLine("... command exception ...");
+                if (filewriter != null)
+                    filewriter.Close();
+                if (filestream != null)
+                    filestream.Close();
                 return false;
             }
         }
@@ -511,6 +518,7 @@ namespace sysaLia
             {
                 if (info)
                     Console.WriteLine("... command exception ...");
+                XferError = true;
             }
         }
 
@@ -536,6 +544,10 @@ namespace sysaLia
             {
                 if (info)
                     Console.WriteLine("... command exception ...");
+                if (filereader != null)
+                    filereader.Close();
+                if (filestream != null)
+                    filestream.Close();
                 return false;
             }
         }
@@ -724,6 +736,7 @@ namespace sysaLia
             int k = 0;
             int len = 0;
             XferBytes = 0;
+            XferError = false;
             OVERLAPPED ovLap;
 
             uint timeout;
@@ -733,7 +746,7 @@ namespace sysaLia
                 timeout = 100000;
 
             t0 = DateTime.Now;
-            while (!checkStopCondition())
+            while (!XferError && !checkStopCondition())
             {
                 ovLap = (OVERLAPPED)Marshal.PtrToStructure(handleOverlap[k].AddrOfPinnedObject(), typeof(OVERLAPPED));
                 if (!DataEP.WaitForXfer(ovLap.hEvent, timeout))
@@ -747,6 +760,9 @@ namespace sysaLia
                     XferBytes += len;
                     handleRxData(ref xBufs[k], len);
                 }
+                // beim Empfang nach Anzahl Bytes beendet ein fehlgeschlagener Transfer den Empfang
+                else if (RxNTx && !FX3_Access_ms)
+                    XferError = true;
 
                 // nächsten Transfer vorbereiten
                 if (RxNTx)
