@@ -428,7 +428,7 @@ namespace sysaLia {
                 else {
                     if (!pi.io_if.OpenInterface()) return false;
                 }
-                if (!pi.FlashFX3Firmware(target, filepath)) return false;
+                if (!pi.FlashFX3Firmware(target, filepath)) { pi.io_if.CloseInterface(); return false; }
 
                 if (target.Equals("EEPROM")) {
                     if (info) Console.WriteLine("Reboot device");
@@ -441,6 +441,7 @@ namespace sysaLia {
                         if (counter == 30) {
                             if (info) Console.WriteLine(".");
                             if (info) Console.WriteLine(DateTime.Now.ToLongTimeString() + " could not find usb device");
+                            pi.io_if.CloseInterface();
                             return false;
                         }
                         Thread.Sleep(1000);

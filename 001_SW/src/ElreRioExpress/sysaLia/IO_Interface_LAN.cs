@@ -335,6 +335,7 @@ namespace sysaLia
             catch (Exception)
             {
                 if (info) Console.WriteLine("... command exception ...");
+                throw;
             }
         }
 
