@@ -48,15 +48,15 @@ namespace sysaLia
                 /** Generate PROTOCOL_COMMAND Structure SEND **/
                 byte[] request_byte = new byte[11 + attachment.Length];
                 request_byte[0] = 0xAB;
-                request_byte[1] = 0x02;
+                request_byte[1] = Protocol_Constants.id_deltaboard;
                 request_byte[2] = target;
-                request_byte[3] = 0x01;
+                request_byte[3] = Protocol_Constants.id_pc;
                 if (io_if.io_interface.StartsWith("COM"))
-                    request_byte[4] = 0x03;
+                    request_byte[4] = Protocol_Constants.id_uart;
                 else if (io_if.io_interface.Equals("usb"))
-                    request_byte[4] = 0x01;
+                    request_byte[4] = Protocol_Constants.id_usb;
                 else
-                    request_byte[4] = 0x02;
+                    request_byte[4] = Protocol_Constants.id_ethernet;
                 request_byte[5] = command;
 
                 request_byte[6] = (byte)(attachment.Length);
@@ -109,16 +109,16 @@ namespace sysaLia
                 /** Generate PROTOCOL_COMMAND Structure SEND **/
                 byte[] request_byte = new byte[11];
                 request_byte[0] = 0xAB;
-                request_byte[1] = 0x02;
+                request_byte[1] = Protocol_Constants.id_deltaboard;
                 request_byte[2] = target;
-                request_byte[3] = 0x01;
+                request_byte[3] = Protocol_Constants.id_pc;
                 if (io_if.io_interface.StartsWith("COM"))
-                    request_byte[4] = 0x03;
+                    request_byte[4] = Protocol_Constants.id_uart;
                 else if (io_if.io_interface.Equals("usb"))
-                    request_byte[4] = 0x01;
+                    request_byte[4] = Protocol_Constants.id_usb;
                 else
-                    request_byte[4] = 0x02;
-                request_byte[5] = 0xFF;
+                    request_byte[4] = Protocol_Constants.id_ethernet;
+                request_byte[5] = Protocol_Constants.cmd_heartbeat;
 
                 request_byte[6] = 0x00;
                 request_byte[7] = 0x00;
@@ -162,16 +162,16 @@ namespace sysaLia
                 /** Generate PROTOCOL_COMMAND Structure SEND **/
                 byte[] request_byte = new byte[11];
                 request_byte[0] = 0xAB;
-                request_byte[1] = 0x02;
+                request_byte[1] = Protocol_Constants.id_deltaboard;
                 request_byte[2] = target;
-                request_byte[3] = 0x01;
+                request_byte[3] = Protocol_Constants.id_pc;
                 if (io_if.io_interface.StartsWith("COM"))
-                    request_byte[4] = 0x03;
+                    request_byte[4] = Protocol_Constants.id_uart;
                 else if (io_if.io_interface.Equals("usb"))
-                    request_byte[4] = 0x01;
+                    request_byte[4] = Protocol_Constants.id_usb;
                 else
-                    request_byte[4] = 0x02;
-                request_byte[5] = 0xFE;
+                    request_byte[4] = Protocol_Constants.id_ethernet;
+                request_byte[5] = Protocol_Constants.cmd_debuginfo;
 
                 request_byte[6] = 0x00;
                 request_byte[7] = 0x00;
@@ -224,16 +224,16 @@ namespace sysaLia
                 /** Generate PROTOCOL_COMMAND Structure SEND **/
                 byte[] request_byte = new byte[11];
                 request_byte[0] = 0xAB;
-                request_byte[1] = 0x02;
+                request_byte[1] = Protocol_Constants.id_deltaboard;
                 request_byte[2] = target;
-                request_byte[3] = 0x01;
+                request_byte[3] = Protocol_Constants.id_pc;
                 if (io_if.io_interface.StartsWith("COM"))
-                    request_byte[4] = 0x03;
+                    request_byte[4] = Protocol_Constants.id_uart;
                 else if (io_if.io_interface.Equals("usb"))
-                    request_byte[4] = 0x01;
+                    request_byte[4] = Protocol_Constants.id_usb;
                 else
-                    request_byte[4] = 0x02;
-                request_byte[5] = 0xFD;
+                    request_byte[4] = Protocol_Constants.id_ethernet;
+                request_byte[5] = Protocol_Constants.cmd_debugreset;
 
                 request_byte[6] = 0x00;
                 request_byte[7] = 0x00;
@@ -283,16 +283,16 @@ namespace sysaLia
                 /** Generate PROTOCOL_COMMAND Structure SEND **/
                 byte[] request_byte = new byte[20];
                 request_byte[0] = 0xAB;
-                request_byte[1] = 0x02;
+                request_byte[1] = Protocol_Constants.id_deltaboard;
                 request_byte[2] = target;
-                request_byte[3] = 0x01;
+                request_byte[3] = Protocol_Constants.id_pc;
                 if (io_if.io_interface.StartsWith("COM"))
-                    request_byte[4] = 0x03;
+                    request_byte[4] = Protocol_Constants.id_uart;
                 else if (io_if.io_interface.Equals("usb"))
-                    request_byte[4] = 0x01;
+                    request_byte[4] = Protocol_Constants.id_usb;
                 else
-                    request_byte[4] = 0x02;
-                request_byte[5] = 0xFC;
+                    request_byte[4] = Protocol_Constants.id_ethernet;
+                request_byte[5] = Protocol_Constants.cmd_readflash;
 
                 request_byte[6] = 0x09;
                 request_byte[7] = 0x00;
@@ -401,16 +401,16 @@ namespace sysaLia
                 byte[] request_byte = new byte[plus_pll];
 
                 request_byte[0] = 0xAB;
-                request_byte[1] = 0x02;
+                request_byte[1] = Protocol_Constants.id_deltaboard;
                 request_byte[2] = target;
-                request_byte[3] = 0x01;
+                request_byte[3] = Protocol_Constants.id_pc;
                 if (io_if.io_interface.StartsWith("COM"))
-                    request_byte[4] = 0x03;
+                    request_byte[4] = Protocol_Constants.id_uart;
                 else if (io_if.io_interface.Equals("usb"))
-                    request_byte[4] = 0x01;
+                    request_byte[4] = Protocol_Constants.id_usb;
                 else
-                    request_byte[4] = 0x02;
-                request_byte[5] = 0xFB;
+                    request_byte[4] = Protocol_Constants.id_ethernet;
+                request_byte[5] = Protocol_Constants.cmd_writeflash;
 
                 request_byte[6] = (byte)(plus_pll - 11);
                 request_byte[7] = (byte)((plus_pll - 11) >> 8);
@@ -478,16 +478,16 @@ namespace sysaLia
                 byte[] request_byte = new byte[12];
 
                 request_byte[0] = 0xAB;
-                request_byte[1] = 0x02;
-                request_byte[2] = 0x02;
-                request_byte[3] = 0x01;
+                request_byte[1] = Protocol_Constants.id_deltaboard;
+                request_byte[2] = Protocol_Constants.id_steuereinheit;
+                request_byte[3] = Protocol_Constants.id_pc;
                 if (io_if.io_interface.StartsWith("COM"))
-                    request_byte[4] = 0x03;
+                    request_byte[4] = Protocol_Constants.id_uart;
                 else if (io_if.io_interface.Equals("usb"))
-                    request_byte[4] = 0x01;
+                    request_byte[4] = Protocol_Constants.id_usb;
                 else
-                    request_byte[4] = 0x02;
-                request_byte[5] = 0x01;
+                    request_byte[4] = Protocol_Constants.id_ethernet;
+                request_byte[5] = Protocol_Constants.cmd_ctrl_rekonf_flash;
 
                 request_byte[6] = 0x01;
                 request_byte[7] = 0x00;
@@ -574,16 +574,16 @@ namespace sysaLia
                     byte[] request_byte = new byte[12 + (int)f.Length - hlength];
 
                     request_byte[0] = 0xAB;
-                    request_byte[1] = 0x02;
-                    request_byte[2] = 0x02;
-                    request_byte[3] = 0x01;
+                    request_byte[1] = Protocol_Constants.id_deltaboard;
+                    request_byte[2] = Protocol_Constants.id_steuereinheit;
+                    request_byte[3] = Protocol_Constants.id_pc;
                     if (io_if.io_interface.StartsWith("COM"))
-                        request_byte[4] = 0x03;
+                        request_byte[4] = Protocol_Constants.id_uart;
                     else if (io_if.io_interface.Equals("usb"))
-                        request_byte[4] = 0x01;
+                        request_byte[4] = Protocol_Constants.id_usb;
                     else
-                        request_byte[4] = 0x02;
-                    request_byte[5] = 0x02;
+                        request_byte[4] = Protocol_Constants.id_ethernet;
+                    request_byte[5] = Protocol_Constants.cmd_ctrl_rekonf_direct;
 
                     request_byte[6] = (byte)(1 + f.Length - hlength);
                     request_byte[7] = (byte)((1 + f.Length - hlength) >> 8);
@@ -641,16 +641,16 @@ namespace sysaLia
                 byte[] request_byte = new byte[12];
 
                 request_byte[0] = 0xAB;
-                request_byte[1] = 0x02;
-                request_byte[2] = 0x02;
-                request_byte[3] = 0x01;
+                request_byte[1] = Protocol_Constants.id_deltaboard;
+                request_byte[2] = Protocol_Constants.id_steuereinheit;
+                request_byte[3] = Protocol_Constants.id_pc;
                 if (io_if.io_interface.StartsWith("COM"))
-                    request_byte[4] = 0x03;
+                    request_byte[4] = Protocol_Constants.id_uart;
                 else if (io_if.io_interface.Equals("usb"))
-                    request_byte[4] = 0x01;
+                    request_byte[4] = Protocol_Constants.id_usb;
                 else
-                    request_byte[4] = 0x02;
-                request_byte[5] = 0x03;
+                    request_byte[4] = Protocol_Constants.id_ethernet;
+                request_byte[5] = Protocol_Constants.cmd_ctrl_setios;
 
                 request_byte[6] = 0x01;
                 request_byte[7] = 0x00;
@@ -704,16 +704,16 @@ namespace sysaLia
                 byte[] request_byte = new byte[12];
 
                 request_byte[0] = 0xAB;
-                request_byte[1] = 0x02;
-                request_byte[2] = 0x02;
-                request_byte[3] = 0x01;
+                request_byte[1] = Protocol_Constants.id_deltaboard;
+                request_byte[2] = Protocol_Constants.id_steuereinheit;
+                request_byte[3] = Protocol_Constants.id_pc;
                 if (io_if.io_interface.StartsWith("COM"))
-                    request_byte[4] = 0x03;
+                    request_byte[4] = Protocol_Constants.id_uart;
                 else if (io_if.io_interface.Equals("usb"))
-                    request_byte[4] = 0x01;
+                    request_byte[4] = Protocol_Constants.id_usb;
                 else
-                    request_byte[4] = 0x02;
-                request_byte[5] = 0x04;
+                    request_byte[4] = Protocol_Constants.id_ethernet;
+                request_byte[5] = Protocol_Constants.cmd_ctrl_routeuart;
 
                 request_byte[6] = 0x01;
                 request_byte[7] = 0x00;
@@ -798,16 +798,16 @@ namespace sysaLia
                 /** Generate PROTOCOL_COMMAND Structure SEND **/
                 byte[] request_byte = new byte[11];
                 request_byte[0] = 0xAB;
-                request_byte[1] = 0x02;
-                request_byte[2] = 0x03;
-                request_byte[3] = 0x01;
+                request_byte[1] = Protocol_Constants.id_deltaboard;
+                request_byte[2] = Protocol_Constants.id_daten_io;
+                request_byte[3] = Protocol_Constants.id_pc;
                 if (io_if.io_interface.StartsWith("COM"))
-                    request_byte[4] = 0x03;
+                    request_byte[4] = Protocol_Constants.id_uart;
                 else if (io_if.io_interface.Equals("usb"))
-                    request_byte[4] = 0x01;
+                    request_byte[4] = Protocol_Constants.id_usb;
                 else
-                    request_byte[4] = 0x02;
-                request_byte[5] = 0x01;
+                    request_byte[4] = Protocol_Constants.id_ethernet;
+                request_byte[5] = Protocol_Constants.cmd_io_reload_lan;
 
                 request_byte[6] = 0x00;
                 request_byte[7] = 0x00;
