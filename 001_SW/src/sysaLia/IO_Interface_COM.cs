@@ -122,8 +122,8 @@ namespace sysaLia
         // Daten über die serielle Schnittstelle zum Deltaboard senden
         public bool ctrl_setProtocolCommand(byte[] requestbuffer, out byte[] receivebuffer)
         {
-            int bufferlength = 1024;
-            byte[] buffer = new byte[1024];
+            int bufferlength = Protocol_Constants.tx_ctrl_packetsize;
+            byte[] buffer = new byte[Protocol_Constants.tx_ctrl_packetsize];
             rxdatabuffer = new byte[2*COM.ReadBufferSize];
             receivebuffer = new byte[0];
             try
@@ -134,8 +134,8 @@ namespace sysaLia
                 while (sendcount < requestbuffer.Length)
                 {
                     // Datenpakete vorbereiten
-                    if((requestbuffer.Length-sendcount) > 1024)
-                        bufferlength = 1024;
+                    if((requestbuffer.Length-sendcount) > Protocol_Constants.tx_ctrl_packetsize)
+                        bufferlength = Protocol_Constants.tx_ctrl_packetsize;
                     else
                         bufferlength = requestbuffer.Length-(int) sendcount;
                     Array.Copy(requestbuffer, sendcount, buffer, 0, bufferlength);
@@ -145,7 +145,7 @@ namespace sysaLia
 
                     // Datenzähler
                     sendcount += bufferlength;
-                    if( (requestbuffer[1]==0x02) && (requestbuffer[2]==Protocol_Constants.id_deltaboard))
+                    if( (requestbuffer[1]==Protocol_Constants.id_deltaboard) && (requestbuffer[2]==Protocol_Constants.id_steuereinheit))
                         if( (requestbuffer[5]==Protocol_Constants.cmd_writeflash) || (requestbuffer[5]==Protocol_Constants.cmd_ctrl_rekonf_direct) || (requestbuffer[5]==Protocol_Constants.cmd_readflash))
                             if(info)
                                 Console.Write(".");
@@ -162,7 +162,7 @@ namespace sysaLia
                 // check header 
                 if ((rxdatabuffer[0] != 0xAB) || (rxdatabuffer[10] != 0xBA))
                 {
-                    if ( (requestbuffer[1] == 0x02) && (requestbuffer[2]==Protocol_Constants.id_deltaboard))
+                    if ( (requestbuffer[1] == Protocol_Constants.id_deltaboard) && (requestbuffer[2]==Protocol_Constants.id_steuereinheit))
                         if( (requestbuffer[5]==Protocol_Constants.cmd_writeflash) || (requestbuffer[5]==Protocol_Constants.cmd_ctrl_rekonf_direct) || (requestbuffer[5]==Protocol_Constants.cmd_readflash))
                             if(info)
                                 Console.WriteLine(".");
@@ -177,7 +177,7 @@ namespace sysaLia
                                (rxdatabuffer[ 6]    )&0x000000FF);
                 if ((tx_size < 0) || (tx_size > int.MaxValue - 11))
                 {
-                    if ( (requestbuffer[1] == 0x02) && (requestbuffer[2]==Protocol_Constants.id_deltaboard))
+                    if ( (requestbuffer[1] == Protocol_Constants.id_deltaboard) && (requestbuffer[2]==Protocol_Constants.id_steuereinheit))
                         if( (requestbuffer[5]==Protocol_Constants.cmd_writeflash) || (requestbuffer[5]==Protocol_Constants.cmd_ctrl_rekonf_direct) || (requestbuffer[5]==Protocol_Constants.cmd_readflash))
                             if(info)
                                 Console.WriteLine(".");
@@ -195,7 +195,7 @@ namespace sysaLia
                         {
                         info_count = buffercount;
                         t0 = DateTime.Now;
-                        if ((requestbuffer[1]==0x02) && (requestbuffer[2]==Protocol_Constants.id_deltaboard))
+                        if ((requestbuffer[1]==Protocol_Constants.id_deltaboard) && (requestbuffer[2]==Protocol_Constants.id_steuereinheit))
                             if( (requestbuffer[5]==Protocol_Constants.cmd_writeflash) || (requestbuffer[5]==Protocol_Constants.cmd_ctrl_rekonf_direct) || (requestbuffer[5]==Protocol_Constants.cmd_readflash))
                                 if(info)
                                     Console.Write(".");
@@ -204,7 +204,7 @@ namespace sysaLia
                 }
                 if (buffercount < tx_size+11)
                 {
-                    if ((requestbuffer[1]==0x02) && (requestbuffer[2]==Protocol_Constants.id_deltaboard))
+                    if ((requestbuffer[1]==Protocol_Constants.id_deltaboard) && (requestbuffer[2]==Protocol_Constants.id_steuereinheit))
                         if( (requestbuffer[5]==Protocol_Constants.cmd_writeflash) || (requestbuffer[5]==Protocol_Constants.cmd_ctrl_rekonf_direct) || (requestbuffer[5]==Protocol_Constants.cmd_readflash))
                             if(info)
                                 Console.WriteLine(".");
@@ -215,7 +215,7 @@ namespace sysaLia
                 // Daten weiterreichen
                 Array.Resize<byte>(ref receivebuffer, 11+ tx_size);
                 Array.Copy(rxdatabuffer, receivebuffer, receivebuffer.Length);
-                if((requestbuffer[1]==0x02) && (requestbuffer[2]==Protocol_Constants.id_deltaboard))
+                if((requestbuffer[1]==Protocol_Constants.id_deltaboard) && (requestbuffer[2]==Protocol_Constants.id_steuereinheit))
                     if((requestbuffer[5]==Protocol_Constants.cmd_writeflash)|| (requestbuffer[5]==Protocol_Constants.cmd_ctrl_rekonf_direct) || (requestbuffer[5]==Protocol_Constants.cmd_readflash))
                         if(info)
                             Console.WriteLine(".");

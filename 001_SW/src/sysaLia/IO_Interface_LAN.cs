@@ -131,7 +131,7 @@ namespace sysaLia
 
                     sendbytes += packetsize;
 
-                    if (requestbuffer[1] == 0x02 && requestbuffer[2] == 0x02 && (requestbuffer[5] == 0xFB || requestbuffer[5] == 0x02 || requestbuffer[5] == 0xFC))
+                    if (requestbuffer[1] == Protocol_Constants.id_deltaboard && requestbuffer[2] == Protocol_Constants.id_steuereinheit && (requestbuffer[5] == Protocol_Constants.cmd_writeflash || requestbuffer[5] == Protocol_Constants.cmd_ctrl_rekonf_direct || requestbuffer[5] == Protocol_Constants.cmd_readflash))
                     {
                         if (info) Console.Write(".");
                     }
@@ -146,7 +146,7 @@ namespace sysaLia
                     Array.Copy(readbyte, 0, receivebuffer, sendbytes, received_length);
                     sendbytes += received_length;
 
-                    if (requestbuffer[1] == 0x02 && requestbuffer[2] == 0x02 && (requestbuffer[5] == 0xFB || requestbuffer[5] == 0x02 || requestbuffer[5] == 0xFC))
+                    if (requestbuffer[1] == Protocol_Constants.id_deltaboard && requestbuffer[2] == Protocol_Constants.id_steuereinheit && (requestbuffer[5] == Protocol_Constants.cmd_writeflash || requestbuffer[5] == Protocol_Constants.cmd_ctrl_rekonf_direct || requestbuffer[5] == Protocol_Constants.cmd_readflash))
                     {
                         if (info) Console.Write(".");
                     }
@@ -155,7 +155,7 @@ namespace sysaLia
                 }
                 if (receivebuffer[0] != 0xAB || receivebuffer[10] != 0xBA)
                 {
-                    if (requestbuffer[1] == 0x02 && requestbuffer[2] == 0x02 && (requestbuffer[5] == 0xFB || requestbuffer[5] == 0x02 || requestbuffer[5] == 0xFC))
+                    if (requestbuffer[1] == Protocol_Constants.id_deltaboard && requestbuffer[2] == Protocol_Constants.id_steuereinheit && (requestbuffer[5] == Protocol_Constants.cmd_writeflash || requestbuffer[5] == Protocol_Constants.cmd_ctrl_rekonf_direct || requestbuffer[5] == Protocol_Constants.cmd_readflash))
                     {
                         if (info) Console.WriteLine(".");
                     }
@@ -174,14 +174,14 @@ namespace sysaLia
                     Array.Copy(readbyte, 0, receivebuffer, sendbytes, received_length);
                     sendbytes += received_length;
 
-                    if (requestbuffer[1] == 0x02 && requestbuffer[2] == 0x02 && (requestbuffer[5] == 0xFB || requestbuffer[5] == 0x02 || requestbuffer[5] == 0xFC))
+                    if (requestbuffer[1] == Protocol_Constants.id_deltaboard && requestbuffer[2] == Protocol_Constants.id_steuereinheit && (requestbuffer[5] == Protocol_Constants.cmd_writeflash || requestbuffer[5] == Protocol_Constants.cmd_ctrl_rekonf_direct || requestbuffer[5] == Protocol_Constants.cmd_readflash))
                     {
                         if (info) Console.Write(".");
                     }
                     
                     System.Threading.Thread.Sleep(10);
                 }
-                if (requestbuffer[1] == 0x02 && requestbuffer[2] == 0x02 && (requestbuffer[5] == 0xFB || requestbuffer[5] == 0x02 || requestbuffer[5] == 0xFC))
+                if (requestbuffer[1] == Protocol_Constants.id_deltaboard && requestbuffer[2] == Protocol_Constants.id_steuereinheit && (requestbuffer[5] == Protocol_Constants.cmd_writeflash || requestbuffer[5] == Protocol_Constants.cmd_ctrl_rekonf_direct || requestbuffer[5] == Protocol_Constants.cmd_readflash))
                 {
                     if (info) Console.WriteLine(".");
                 }
@@ -201,7 +201,7 @@ namespace sysaLia
             }
             catch (Exception)
             {
-                if (requestbuffer[1] == 0x02 && requestbuffer[2] == 0x02 && (requestbuffer[5] == 0xFB || requestbuffer[5] == 0x02 || requestbuffer[5] == 0xFC))
+                if (requestbuffer[1] == Protocol_Constants.id_deltaboard && requestbuffer[2] == Protocol_Constants.id_steuereinheit && (requestbuffer[5] == Protocol_Constants.cmd_writeflash || requestbuffer[5] == Protocol_Constants.cmd_ctrl_rekonf_direct || requestbuffer[5] == Protocol_Constants.cmd_readflash))
                 {
                     if (info) Console.WriteLine(".");
                 }
@@ -390,7 +390,7 @@ namespace sysaLia
                 }
                 else
                 {
-                    if ((IO_bytes - XferBytes) >= 1460) packetsize = tcp_packetsize;
+                    if ((IO_bytes - XferBytes) >= tcp_packetsize) packetsize = tcp_packetsize;
                     else packetsize = (int)(IO_bytes - XferBytes);
 
                     packet = new byte[packetsize];

@@ -224,10 +224,10 @@ namespace sysaLia
         public bool ctrl_setProtocolCommand(byte[] requestbuffer, out byte[] receivebuffer)
         {
             // variable declaration
-            int bufferlength = 1024;
+            int bufferlength = Protocol_Constants.tx_ctrl_packetsize;
             int tx_length;
             bool new_length = false;
-            byte[] buffer = new byte[1024];
+            byte[] buffer = new byte[Protocol_Constants.tx_ctrl_packetsize];
             byte[] tempbuffer = new byte[CtrlEP_In.MaxPktSize];
             receivebuffer = new byte[2*CtrlEP_In.MaxPktSize];
             try
@@ -247,7 +247,7 @@ namespace sysaLia
                     // send write request
                     if (!CtrlEP_Out.XferData(ref buffer, ref tx_length))
                     {   
-                        if( (requestbuffer[1]==0x02) && (requestbuffer[2]==Protocol_Constants.id_deltaboard))
+                        if( (requestbuffer[1]==Protocol_Constants.id_deltaboard) && (requestbuffer[2]==Protocol_Constants.id_steuereinheit))
                             if( (requestbuffer[5]==Protocol_Constants.cmd_writeflash) || (requestbuffer[5]==Protocol_Constants.cmd_ctrl_rekonf_direct) || (requestbuffer[5]==Protocol_Constants.cmd_readflash))
                                 if(info)
                                     Console.WriteLine(".");
@@ -255,7 +255,7 @@ namespace sysaLia
                         return false;
                     }
                     addr += (uint) tx_length;
-                    if ((requestbuffer[1]==0x02) && (requestbuffer[2]==Protocol_Constants.id_deltaboard))
+                    if ((requestbuffer[1]==Protocol_Constants.id_deltaboard) && (requestbuffer[2]==Protocol_Constants.id_steuereinheit))
                         if( (requestbuffer[5]==Protocol_Constants.cmd_writeflash) || (requestbuffer[5]==Protocol_Constants.cmd_ctrl_rekonf_direct) || (requestbuffer[5]==Protocol_Constants.cmd_readflash))
                             if(info)
                                 Console.Write(".");
@@ -268,7 +268,7 @@ namespace sysaLia
                 {
                     if(!CtrlEP_In.XferData(ref tempbuffer, ref bufferlength))
                     {
-                        if( (requestbuffer[1]==0x02) && (requestbuffer[2]==Protocol_Constants.id_deltaboard))
+                        if( (requestbuffer[1]==Protocol_Constants.id_deltaboard) && (requestbuffer[2]==Protocol_Constants.id_steuereinheit))
                             if( (requestbuffer[5]==Protocol_Constants.cmd_writeflash) || (requestbuffer[5]==Protocol_Constants.cmd_ctrl_rekonf_direct) || (requestbuffer[5]==Protocol_Constants.cmd_readflash))
                                 if(info)
                                     Console.WriteLine(".");
@@ -277,7 +277,7 @@ namespace sysaLia
                     }
                     Array.Copy(tempbuffer, 0, receivebuffer, addr, bufferlength);
                     addr += (uint) bufferlength;
-                    if ((requestbuffer[1]==0x02) && (requestbuffer[2]==Protocol_Constants.id_deltaboard))
+                    if ((requestbuffer[1]==Protocol_Constants.id_deltaboard) && (requestbuffer[2]==Protocol_Constants.id_steuereinheit))
                         if( (requestbuffer[5]==Protocol_Constants.cmd_writeflash) || (requestbuffer[5]==Protocol_Constants.cmd_ctrl_rekonf_direct) || (requestbuffer[5]==Protocol_Constants.cmd_readflash))
                             if(info)
                                 Console.Write(".");
@@ -287,7 +287,7 @@ namespace sysaLia
                 // Header prüfen 
                 if ((receivebuffer[0]!=0xAB) || (receivebuffer[10]!=0xBA))
                 {
-                    if( (requestbuffer[1]==0x02) && (requestbuffer[2]==Protocol_Constants.id_deltaboard))
+                    if( (requestbuffer[1]==Protocol_Constants.id_deltaboard) && (requestbuffer[2]==Protocol_Constants.id_steuereinheit))
                         if( (requestbuffer[5]==Protocol_Constants.cmd_writeflash) || (requestbuffer[5]==Protocol_Constants.cmd_ctrl_rekonf_direct) || (requestbuffer[5]==Protocol_Constants.cmd_readflash))
                             if(info)
                                 Console.WriteLine(".");
@@ -302,7 +302,7 @@ namespace sysaLia
                                 ((uint) receivebuffer[ 6]    )&0x000000FF);
                 if (tx_size > (uint)(int.MaxValue - 11))
                 {
-                    if( (requestbuffer[1]==0x02) && (requestbuffer[2]==Protocol_Constants.id_deltaboard))
+                    if( (requestbuffer[1]==Protocol_Constants.id_deltaboard) && (requestbuffer[2]==Protocol_Constants.id_steuereinheit))
                         if( (requestbuffer[5]==Protocol_Constants.cmd_writeflash) || (requestbuffer[5]==Protocol_Constants.cmd_ctrl_rekonf_direct) || (requestbuffer[5]==Protocol_Constants.cmd_readflash))
                             if(info)
                                 Console.WriteLine(".");
@@ -328,7 +328,7 @@ namespace sysaLia
                     //  empfangen
                     if (!CtrlEP_In.XferData(ref tempbuffer, ref bufferlength))
                     {
-                        if( (requestbuffer[1]==0x02) && (requestbuffer[2]==Protocol_Constants.id_deltaboard))
+                        if( (requestbuffer[1]==Protocol_Constants.id_deltaboard) && (requestbuffer[2]==Protocol_Constants.id_steuereinheit))
                             if( (requestbuffer[5]==Protocol_Constants.cmd_writeflash) || (requestbuffer[5]==Protocol_Constants.cmd_ctrl_rekonf_direct) || (requestbuffer[5]==Protocol_Constants.cmd_readflash))
                                 if(info)
                                     Console.WriteLine(".");
@@ -343,14 +343,14 @@ namespace sysaLia
                     // copy in buffer
                     Array.Copy(tempbuffer, 0, receivebuffer, addr, bufferlength);
                     addr += (uint) bufferlength;
-                    if ((requestbuffer[1]==0x02) && (requestbuffer[2]==Protocol_Constants.id_deltaboard))
+                    if ((requestbuffer[1]==Protocol_Constants.id_deltaboard) && (requestbuffer[2]==Protocol_Constants.id_steuereinheit))
                         if( (requestbuffer[5]==Protocol_Constants.cmd_writeflash) || (requestbuffer[5]==Protocol_Constants.cmd_ctrl_rekonf_direct) || (requestbuffer[5]==Protocol_Constants.cmd_readflash))
                             if(info)
                                 Console.Write(".");
                     Thread.Sleep(10);
                 }
 
-                if((requestbuffer[1]==0x02) && (requestbuffer[2]==Protocol_Constants.id_deltaboard))
+                if((requestbuffer[1]==Protocol_Constants.id_deltaboard) && (requestbuffer[2]==Protocol_Constants.id_steuereinheit))
                     if((requestbuffer[5]==Protocol_Constants.cmd_writeflash)|| (requestbuffer[5]==Protocol_Constants.cmd_ctrl_rekonf_direct) || (requestbuffer[5]==Protocol_Constants.cmd_readflash))
                         if(info)
                             Console.WriteLine(".");

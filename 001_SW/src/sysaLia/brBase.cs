@@ -7,10 +7,10 @@ using System.Threading;
 namespace sysaLia {
     public class brBase {
         private static byte getID(string name) {
-            if (name.Equals("user")) return 1;
-            else if (name.Equals("conn")) return 4;
-            else if (name.Equals("ctrl")) return 2;
-            else if (name.Equals("data_io")) return 3;
+            if (name.Equals("user")) return Protocol_Constants.id_nutzer_fpga;
+            else if (name.Equals("conn")) return Protocol_Constants.id_konnektor;
+            else if (name.Equals("ctrl")) return Protocol_Constants.id_steuereinheit;
+            else if (name.Equals("data_io")) return Protocol_Constants.id_daten_io;
             return 0;
         }
 
@@ -102,7 +102,7 @@ namespace sysaLia {
                     for (int i = 0; i < 4; i++) bw.Write(Byte.Parse(gateway_values[i]));
                     bw.Close();
                 }
-                if (!ctrl_writeFlashData(io_interface, "ctrl", 0x540000, tempfile, info)) { File.Delete(tempfile); return false; }
+                if (!ctrl_writeFlashData(io_interface, "ctrl", Protocol_Constants.flash_addr_ethernet_parameter, tempfile, info)) { File.Delete(tempfile); return false; }
                 if (File.Exists(tempfile)) File.Delete(tempfile);
 
                 Protocol_Interface pi = new Protocol_Interface(io_interface, info);
@@ -124,7 +124,7 @@ namespace sysaLia {
             subnet = "";
             gateway = "";
             try {
-                if (!ctrl_readFlashData(io_interface, "ctrl", 0x540000, 0x16, tempfile, info)) return false;
+                if (!ctrl_readFlashData(io_interface, "ctrl", Protocol_Constants.flash_addr_ethernet_parameter, 0x16, tempfile, info)) return false;
                 using (BinaryReader br = new BinaryReader(File.Open(tempfile, FileMode.Open))) {
                     mac = System.Convert.ToString(br.ReadByte(), 16).PadLeft(2, '0') + ":" + System.Convert.ToString(br.ReadByte(), 16).PadLeft(2, '0') + ":" + System.Convert.ToString(br.ReadByte(), 16).PadLeft(2, '0') + ":" + System.Convert.ToString(br.ReadByte(), 16).PadLeft(2, '0') + ":" + System.Convert.ToString(br.ReadByte(), 16).PadLeft(2, '0') + ":" + System.Convert.ToString(br.ReadByte(), 16).PadLeft(2, '0');
                     ip = br.ReadByte().ToString() + '.' + br.ReadByte().ToString() + '.' + br.ReadByte().ToString() + '.' + br.ReadByte().ToString();
@@ -150,14 +150,14 @@ namespace sysaLia {
             }
             Protocol_Interface pi = new Protocol_Interface(io_interface, info);
             if (!pi.io_if.OpenInterface()) return false;
-            if (!pi.writeFlashMemory(2, targetID, 0, filepath)) { pi.io_if.CloseInterface(); return false; }
+            if (!pi.writeFlashMemory(Protocol_Constants.id_steuereinheit, targetID, 0, filepath)) { pi.io_if.CloseInterface(); return false; }
             if (!pi.io_if.CloseInterface()) return false;
             return true;
         }
 
         public static bool ctrl_progBitfile(string io_interface, string target, string filepath, bool info) {
             try {
-                if (io_interface.StartsWith("COM") == false && getID(target) == 3) {
+                if (io_interface.StartsWith("COM") == false && getID(target) == Protocol_Constants.id_daten_io) {
                     if (info) Console.WriteLine("... io interface configuration only by COM Port ...");
                     return false;
                 }
@@ -376,7 +376,7 @@ namespace sysaLia {
             }
             Protocol_Interface pi = new Protocol_Interface(io_interface, info);
             if (!pi.io_if.OpenInterface()) return false;
-            if (!pi.readFlashMemory(2, targetID, 0, 0, filepath)) { pi.io_if.CloseInterface(); return false; }
+            if (!pi.readFlashMemory(Protocol_Constants.id_steuereinheit, targetID, 0, 0, filepath)) { pi.io_if.CloseInterface(); return false; }
             if (!pi.io_if.CloseInterface()) return false;
             return true;
         }
@@ -406,7 +406,7 @@ namespace sysaLia {
 
             Protocol_Interface pi = new Protocol_Interface("usb", info);
             if (!pi.io_if.OpenInterface()) return false;
-            if (!pi.io_if.VendorRequest(16, 128, 0, 0, tlength, tversion)) { pi.io_if.CloseInterface(); return false; }
+            if (!pi.io_if.VendorRequest(Protocol_Constants.READ_FIRMWARE_VERSION, 128, 0, 0, tlength, tversion)) { pi.io_if.CloseInterface(); return false; }
             if (!pi.io_if.CloseInterface()) return false;
 
             length = tlength;
@@ -432,7 +432,7 @@ namespace sysaLia {
 
                 if (target.Equals("EEPROM")) {
                     if (info) Console.WriteLine("Reboot device");
-                    pi.io_if.VendorRequest(32, 0, 0, 0, 0, null);
+                    pi.io_if.VendorRequest(Protocol_Constants.RESET_DEVICE, 0, 0, 0, 0, null);
                     Thread.Sleep(1000);
                     int counter = 0;
                     while (pi.io_if.OpenInterface() == false) {
