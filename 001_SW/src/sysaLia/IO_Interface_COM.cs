@@ -137,7 +137,7 @@ namespace sysaLia
                     if((requestbuffer.Length-sendcount) > Protocol_Constants.tx_ctrl_packetsize)
                         bufferlength = Protocol_Constants.tx_ctrl_packetsize;
                     else
-                        bufferlength = requestbuffer.Length-(int) sendcount;
+                        bufferlength = requestbuffer.Length-sendcount;
                     Array.Copy(requestbuffer, sendcount, buffer, 0, bufferlength);
 
                     // Datenpakete senden
@@ -241,11 +241,10 @@ namespace sysaLia
                 SerialPort sc = (SerialPort) sender;
                 lock (rxlock)
                 {
-                    byte[] rxbuffer = rxdatabuffer;
-                    readlength = Math.Min(sc.BytesToRead, rxbuffer.Length - buffercount);
+                    readlength = Math.Min(sc.BytesToRead, rxdatabuffer.Length - buffercount);
                     if (readlength <= 0)
                         return;
-                    readlength = sc.Read(rxbuffer, buffercount, readlength);
+                    readlength = sc.Read(rxdatabuffer, buffercount, readlength);
                     buffercount += readlength;
                 }
             }

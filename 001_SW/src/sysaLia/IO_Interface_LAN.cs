@@ -323,8 +323,6 @@ namespace sysaLia
                 if (Access_ms)
                 {
                     if (Access2File) filewriter.Write(packet, 0, packetlength);
-
-                    TimeSpan elapsedtime = DateTime.Now - t0;
                 }
                 else
                 {
@@ -385,8 +383,6 @@ namespace sysaLia
                         packet = null;
                         packetlength = 0;
                     }
-
-                    TimeSpan elapsedtime = DateTime.Now - t0;
                 }
                 else
                 {

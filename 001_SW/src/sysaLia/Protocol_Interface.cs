@@ -89,7 +89,7 @@ namespace sysaLia
                 }
                 return false;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 if (info) Console.WriteLine("... command exception ...");
                 return false;
@@ -143,7 +143,7 @@ namespace sysaLia
                 if (info) Console.WriteLine(DateTime.Now.ToLongTimeString() + " Feedback - Heartbeat FAILED");
                 return false;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 if (info) Console.WriteLine("... command exception ...");
                 if (info) Console.WriteLine(DateTime.Now.ToLongTimeString() + " Feedback - Heartbeat FAILED");
@@ -205,7 +205,7 @@ namespace sysaLia
                 if (info) Console.WriteLine(DateTime.Now.ToLongTimeString() + " Feedback - Read Debug Values FAILED");
                 return false;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 if (info) Console.WriteLine("... command exception ...");
                 if (info) Console.WriteLine(DateTime.Now.ToLongTimeString() + " Feedback - Read Debug Values FAILED");
@@ -264,7 +264,7 @@ namespace sysaLia
                 if (info) Console.WriteLine(DateTime.Now.ToLongTimeString() + " Feedback - Reset Debug Values FAILED");
                 return false;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 if (info) Console.WriteLine("... command exception ...");
                 if (info) Console.WriteLine(DateTime.Now.ToLongTimeString() + " Feedback - Reset Debug Values FAILED");
@@ -339,7 +339,7 @@ namespace sysaLia
                 if (info) Console.WriteLine(DateTime.Now.ToLongTimeString() + " Feedback - Read Flash FAILED");
                 return false;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 if (info) Console.WriteLine("... command exception ...");
                 return false;
@@ -459,7 +459,7 @@ namespace sysaLia
                 if (info) Console.WriteLine(DateTime.Now.ToLongTimeString() + " Feedback - Write Flash FAILED");
                 return false;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 if (info) Console.WriteLine("... command exception ...");
                 return false;
@@ -521,7 +521,7 @@ namespace sysaLia
                 if (info) Console.WriteLine(DateTime.Now.ToLongTimeString() + " Feedback - Reconfigure FPGA FAILED");
                 return false;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 if (info) Console.WriteLine("... command exception ...");
                 if (info) Console.WriteLine(DateTime.Now.ToLongTimeString() + " Feedback - Reconfigure FPGA FAILED");
@@ -621,7 +621,7 @@ namespace sysaLia
                     return false;
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 if (info) Console.WriteLine("... command exception ...");
                 if (info) Console.WriteLine(DateTime.Now.ToLongTimeString() + " Feedback - Reconfigure FPGA FAILED");
@@ -684,7 +684,7 @@ namespace sysaLia
                 if (info) Console.WriteLine(DateTime.Now.ToLongTimeString() + " Feedback - Set Debug IO Vector FAILED");
                 return false;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 if (info) Console.WriteLine("... command exception ...");
                 if (info) Console.WriteLine(DateTime.Now.ToLongTimeString() + " Feedback - Set Debug IO Vector FAILED");
@@ -747,7 +747,7 @@ namespace sysaLia
                 if (info) Console.WriteLine(DateTime.Now.ToLongTimeString() + " Feedback - route UART connection FAILED");
                 return false;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 if (info) Console.WriteLine("... command exception ...");
                 if (info) Console.WriteLine(DateTime.Now.ToLongTimeString() + " Feedback - Set Debug IO Vector FAILED");
@@ -774,7 +774,7 @@ namespace sysaLia
                 if (info) Console.WriteLine(DateTime.Now.ToLongTimeString() + " Feedback - Flash Firmware ok");
                 return true;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 if (info) Console.WriteLine("... command exception ...");
                 if (info) Console.WriteLine(DateTime.Now.ToLongTimeString() + " Feedback - Flash Firmware FAILED");
@@ -838,7 +838,7 @@ namespace sysaLia
                 if (info) Console.WriteLine(DateTime.Now.ToLongTimeString() + " Command - Reload Ethernet Parameter FAILED");
                 return false;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 if (info) Console.WriteLine("... command exception ...");
                 if (info) Console.WriteLine(DateTime.Now.ToLongTimeString() + " Command - Reload Ethernet Parameter FAILED");
