@@ -118,18 +118,18 @@ namespace sysaLia
             System.Threading.Thread.Sleep(5);
 
             //send command
-            int sendbytes = 0;
+            int bytecount = 0;
             try
             {
-                while (sendbytes < requestbuffer.Length)
+                while (bytecount < requestbuffer.Length)
                 {
-                    if ((requestbuffer.Length - sendbytes) > tcp_packetsize) packetsize = tcp_packetsize;
-                    else packetsize = requestbuffer.Length - sendbytes;
+                    if ((requestbuffer.Length - bytecount) > tcp_packetsize) packetsize = tcp_packetsize;
+                    else packetsize = requestbuffer.Length - bytecount;
 
-                    Array.Copy(requestbuffer, sendbytes, sendbyte, 0, packetsize);
+                    Array.Copy(requestbuffer, bytecount, sendbyte, 0, packetsize);
                     tcp_para.Write(sendbyte, 0, packetsize);
 
-                    sendbytes += packetsize;
+                    bytecount += packetsize;
 
                     if (requestbuffer[1] == Protocol_Constants.id_deltaboard && requestbuffer[2] == Protocol_Constants.id_steuereinheit && (requestbuffer[5] == Protocol_Constants.cmd_writeflash || requestbuffer[5] == Protocol_Constants.cmd_ctrl_rekonf_direct || requestbuffer[5] == Protocol_Constants.cmd_readflash))
                     {
@@ -138,13 +138,13 @@ namespace sysaLia
                 }
 
                 //read response header
-                sendbytes = 0;
-                while (sendbytes < 11)
+                bytecount = 0;
+                while (bytecount < 11)
                 {
                     received_length = tcp_para.Read(readbyte, 0, receivepacketsize);
                     if (received_length == 0) throw new EndOfStreamException();
-                    Array.Copy(readbyte, 0, receivebuffer, sendbytes, received_length);
-                    sendbytes += received_length;
+                    Array.Copy(readbyte, 0, receivebuffer, bytecount, received_length);
+                    bytecount += received_length;
 
                     if (requestbuffer[1] == Protocol_Constants.id_deltaboard && requestbuffer[2] == Protocol_Constants.id_steuereinheit && (requestbuffer[5] == Protocol_Constants.cmd_writeflash || requestbuffer[5] == Protocol_Constants.cmd_ctrl_rekonf_direct || requestbuffer[5] == Protocol_Constants.cmd_readflash))
                     {
@@ -167,12 +167,12 @@ namespace sysaLia
                 //read payload
                 uint length = (((uint)receivebuffer[9]) << 24) | (((uint)receivebuffer[8]) << 16) | (((uint)receivebuffer[7]) << 8) | (uint)receivebuffer[6];
                 Array.Resize(ref receivebuffer, (int)(11 + length));
-                while (sendbytes < (length + 11))
+                while (bytecount < (length + 11))
                 {
                     received_length = tcp_para.Read(readbyte, 0, receivepacketsize);
                     if (received_length == 0) throw new EndOfStreamException();
-                    Array.Copy(readbyte, 0, receivebuffer, sendbytes, received_length);
-                    sendbytes += received_length;
+                    Array.Copy(readbyte, 0, receivebuffer, bytecount, received_length);
+                    bytecount += received_length;
 
                     if (requestbuffer[1] == Protocol_Constants.id_deltaboard && requestbuffer[2] == Protocol_Constants.id_steuereinheit && (requestbuffer[5] == Protocol_Constants.cmd_writeflash || requestbuffer[5] == Protocol_Constants.cmd_ctrl_rekonf_direct || requestbuffer[5] == Protocol_Constants.cmd_readflash))
                     {
