@@ -398,7 +398,7 @@ namespace sysaLia {
 
         #region private control functions FX3
 
-        private static bool ctrl_readFXFirmwareVersion(out int length, out byte[] version, bool info) {
+        private static bool ctrl_readFX3FirmwareVersion(out int length, out byte[] version, bool info) {
             int tlength = 11;
             byte[] tversion = new byte[11];
             length = 0;
